@@ -102,16 +102,18 @@ internal class Program
         foreach (ISlot slot in SafeGetSlots(lib))
         {
             ITokenInfo tokenInfo;
+            ISession openedSession;
             try
             {
                 tokenInfo = slot.GetTokenInfo();
+                openedSession = slot.OpenSession(SessionType.ReadOnly);
             }
             catch
             {
                 continue;
             }
 
-            using ISession session = slot.OpenSession(SessionType.ReadOnly);
+            using ISession session = openedSession;
 
             foreach (IObjectHandle certObject in FindObjectsByClass(session, CKO.CKO_CERTIFICATE))
             {

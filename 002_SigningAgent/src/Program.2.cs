@@ -20,13 +20,3 @@ internal class Program
         Application.Run(form);
     }
 }
-
-static class ApplicationConfiguration
-{
-    public static void Initialize()
-    {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
-    }
-}

@@ -1,4 +1,5 @@
 using SigningAgent.Config;
+using SigningAgent.Logging;
 using SigningAgent.Windows;
 
 // Autostart is checked here too, because Run can throw before its own check.
@@ -18,4 +19,24 @@ static void Run(string[] args)
     ApplicationConfiguration.Initialize();
     using var mainForm = new MainForm(options, isAutoStart);
     Application.Run(mainForm);
+}
+
+static void HandleFatalError(Exception ex, bool isAutoStart)
+{
+    AgentLog.Error("Fatal error during start-up", ex);
+    if (!isAutoStart)
+    {
+        MessageBox.Show("Signing Agent không thể khởi động: " + ex.Message, "Signing Agent",
+            MessageBoxButtons.OK, MessageBoxIcon.Error);
+    }
+}
+
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
 }

@@ -22,6 +22,9 @@ public class AgentOptions
 
     public int PinCacheMinutes { get; set; } = 15;
 
+    /// <summary>Catalog vendor the chosen driver belongs to; null for a file that matches none.</summary>
+    public string? SelectedVendorId { get; set; }
+
     public static string ConfigFilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "SigningAgent", "config.json");

@@ -8,17 +8,6 @@ using SigningAgent.Vendors;
 
 namespace SigningAgent.Signing;
 
-/// <summary>Asks the user for the token PIN. Implementations show a dialog (or console prompt).</summary>
-public delegate string? PinPrompt(string tokenLabel);
-
-public enum AgentStatusKind
-{
-    NoDriverFound,      // no driver found
-    NoTokenOrCertificate, // driver found but no token/cert detected (user needs to plug the token in)
-    Ready,
-    Error,
-}
-
 public class UsbTokenService
 {
     private record ResolvedCertificateRef(string ModulePath, string SlotId, string CkaIdBase64, string TokenLabel);

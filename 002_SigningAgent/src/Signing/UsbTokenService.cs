@@ -8,6 +8,17 @@ using SigningAgent.Vendors;
 
 namespace SigningAgent.Signing;
 
+/// <summary>Asks the user for the token PIN. Implementations show a dialog (or console prompt).</summary>
+public delegate string? PinPrompt(string tokenLabel);
+
+public enum AgentStatusKind
+{
+    NoDriverFound,      // no driver found
+    NoTokenOrCertificate, // driver found but no token/cert detected (user needs to plug the token in)
+    Ready,
+    Error,
+}
+
 /// <summary>
 /// Lists certificates from and signs with USB Tokens. Certificate enumeration and every sign
 /// call go to a long-lived worker process per driver module (see <see cref="WorkerHost"/>) —

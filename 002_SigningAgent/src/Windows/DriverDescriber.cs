@@ -31,10 +31,10 @@ public static class DriverDescriber
         try
         {
             var registryMatch = Pkcs11RegistryScanner.FindPkcs11CspDrivers()
-                .FirstOrDefault(d => d.Path.Equals(driverPath, StringComparison.OrdinalIgnoreCase));
-            if (!string.IsNullOrWhiteSpace(registryMatch.Description))
+                .FirstOrDefault(d => d.DllPath.Equals(driverPath, StringComparison.OrdinalIgnoreCase));
+            if (!string.IsNullOrWhiteSpace(registryMatch.ProviderName))
             {
-                return registryMatch.Description;
+                return registryMatch.ProviderName;
             }
         }
         catch
