@@ -25,6 +25,7 @@ internal static class TestEnvironment
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
+        Directory.CreateDirectory(ConfigFolder);
     }
 
     public static string ConfigFolder => Path.Combine(Root, "config", "SigningAgent");
@@ -136,7 +137,7 @@ internal static class Ui
     /// Runs the action; each modal window that opens meanwhile is handed to the answer, which must
     /// close it. Returns the titles and texts of the message boxes seen.
     /// </summary>
-    public static List<string> Answering(Action action, Action<Form>? answer = null)
+    public static List<string> Answering(Action action, Action<Form>? answer = null, int expectMessages = 0)
     {
         var before = Application.OpenForms.Cast<Form>().ToHashSet();
         var handled = new HashSet<Form>();
@@ -164,6 +165,7 @@ internal static class Ui
         };
         timer.Start();
         action();
+        PumpUntil(() => messages.Count >= expectMessages);
         timer.Stop();
         return messages;
     }

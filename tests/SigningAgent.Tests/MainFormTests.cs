@@ -1,0 +1,190 @@
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using SigningAgent.Config;
+using SigningAgent.Windows;
+using Xunit;
+
+namespace SigningAgent.Tests;
+
+/// <summary>The agent's window as Program starts it, driven through its own controls.</summary>
+public sealed class MainFormTests : IDisposable
+{
+    private const string Origin = "https://einvoice.example";
+
+    private readonly List<Form> _forms = [];
+
+    public MainFormTests()
+    {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SoftHsmToken.UseConf(SoftHsmToken.Shared.ConfPath);
+        File.Delete(AgentOptions.ConfigFilePath);
+    }
+
+    public void Dispose()
+    {
+        foreach (var form in _forms.Where(f => !f.IsDisposed))
+        {
+            Ui.Field<NotifyIcon?>(form, "_trayIcon")?.Dispose();
+            form.Dispose();
+        }
+    }
+
+    private MainForm Open(AgentOptions options, bool autoStart = false)
+    {
+        options.Save();
+        var form = new MainForm(AgentOptions.Load(), autoStart);
+        _forms.Add(form);
+        form.Show();
+        Application.DoEvents();
+        return form;
+    }
+
+    private static AgentOptions Configured() => new()
+    {
+        Port = TestEnvironment.FreePort(),
+        AllowedOrigins = [Origin],
+        ExtraModulePaths = [SoftHsmToken.ModulePath],
+    };
+
+    private static string ServiceStatus(Form form) => Ui.All(form).OfType<Label>().Single(l => l.Text.StartsWith("Dịch vụ:")).Text;
+
+    private static bool Listening(int port)
+    {
+        try
+        {
+            using var client = new TcpClient("127.0.0.1", port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+
+    private static void TrayMenu(MainForm form, string item) =>
+        Ui.Field<NotifyIcon>(form, "_trayIcon").ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick();
+
+    [Fact]
+    public void Start_ShowsTheSettingsFromConfigJson()
+    {
+        var defaults = new MainForm(AgentOptions.Load(), false);
+        _forms.Add(defaults);
+        Assert.Contains(Ui.All(defaults), c => c.Text == "47215");
+        Assert.Contains(Ui.All(defaults), c => c.Text == "Chưa chọn driver");
+
+        var form = Open(new AgentOptions
+        {
+            Port = 47999,
+            AllowedOrigins = [Origin, "http://localhost:5173"],
+            ExtraModulePaths = [SoftHsmToken.ModulePath],
+        });
+
+        Assert.Contains(Ui.All(form), c => c.Text == "47999");
+        Assert.Contains(Ui.All(form), c => c.Text == Origin + "\nhttp://localhost:5173");
+        Assert.Contains(Ui.All(form), c => c.Text == "libsofthsm2.so");
+        Assert.Contains(Ui.All(form), c => c.Text == SoftHsmToken.ModulePath);
+        Assert.Equal("Dịch vụ: Chưa chạy", ServiceStatus(form));
+    }
+
+    [Fact]
+    public void Service_StartsFromTheWindow_SignsWithThePinDialog_AndStopsFromTheTray()
+    {
+        var options = Configured();
+        var form = Open(options);
+
+        Ui.Click(form, "Bắt đầu");
+        Ui.PumpUntil(() => ServiceStatus(form) == "Dịch vụ: Đang chạy");
+        Assert.False(form.Visible);
+        Assert.False(Ui.Find<Button>(form, "Sửa...").Enabled);
+
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{options.Port}") };
+        var data = "<HDon>2</HDon>"u8.ToArray();
+        var prompts = new List<string>();
+        var signing = Task.Run(async () =>
+        {
+            var certificates = (await http.GetFromJsonAsync<JsonObject>("/certificates"))!["certificates"]!.AsArray();
+            var id = certificates.First(c => c!["subjectDn"]!.GetValue<string>().Contains("Nguyen Van A"))!["id"]!.GetValue<string>();
+            var response = await http.PostAsJsonAsync("/sign", new { certificateId = id, dataToSignBase64 = Convert.ToBase64String(data) });
+            return (await response.Content.ReadFromJsonAsync<JsonObject>())!["signatureValueBase64"]!.GetValue<string>();
+        });
+        Ui.Answering(() => Ui.PumpUntil(() => signing.IsCompleted), dialog =>
+        {
+            Assert.IsType<PinDialogForm>(dialog);
+            prompts.Add(Ui.All(dialog).OfType<Label>().Single().Text);
+            Ui.All(dialog).OfType<TextBox>().Single().Text = SoftHsmToken.Pin;
+            Ui.Click(dialog, "Xác nhận");
+        });
+
+        using var publicKey = SoftHsmToken.Shared.Certificates[0].GetRSAPublicKey()!;
+        Assert.True(publicKey.VerifyData(data, Convert.FromBase64String(signing.Result), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        Assert.Equal(["Nhập mã PIN cho:\nToken A"], prompts);
+
+        TrayMenu(form, "Dừng dịch vụ");
+        Ui.PumpUntil(() => ServiceStatus(form) == "Dịch vụ: Chưa chạy");
+        Assert.True(form.Visible);
+        Assert.False(Listening(options.Port));
+
+        form.Close();
+        Assert.True(form.IsDisposed);
+    }
+
+    [Fact]
+    public void Autostart_RunsTheServiceInTheTray_WhoseMenuOpensHidesAndExits()
+    {
+        var options = Configured();
+        var form = Open(options, autoStart: true);
+
+        Ui.PumpUntil(() => ServiceStatus(form) == "Dịch vụ: Đang chạy");
+        Assert.False(form.Visible);
+        var menu = Ui.Field<NotifyIcon>(form, "_trayIcon").ContextMenuStrip!.Items.Cast<ToolStripItem>();
+        Assert.Equal($"Signing Agent — cổng {options.Port}", menu.First().Text);
+
+        TrayMenu(form, "Mở cửa sổ chính");
+        Assert.True(form.Visible);
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.False(form.IsDisposed);
+
+        TrayMenu(form, "Thoát");
+        Ui.PumpUntil(() => form.IsDisposed);
+        Assert.False(Listening(options.Port));
+    }
+
+    [Fact]
+    public void Start_IsRefusedWithoutAnOriginOrADriver_OrWhenThePortIsTaken()
+    {
+        var noOrigin = Open(new AgentOptions { ExtraModulePaths = [SoftHsmToken.ModulePath] });
+        var dialogs = new List<Form>();
+        var messages = Ui.Answering(() => Ui.Click(noOrigin, "Bắt đầu"), dialog =>
+        {
+            dialogs.Add(dialog);
+            Ui.Click(dialog, "Hủy");
+        });
+        Assert.Equal(["Cần cấu hình ít nhất một nguồn (CORS) được phép trước khi bắt đầu."], messages);
+        Assert.IsType<AllowedOriginsForm>(Assert.Single(dialogs));
+
+        var noDriver = Open(new AgentOptions { AllowedOrigins = [Origin] });
+        messages = Ui.Answering(() => Ui.Click(noDriver, "Bắt đầu"));
+        Assert.StartsWith("Cần chọn driver USB Token trước khi bắt đầu", Assert.Single(messages));
+
+        var options = Configured();
+        using var taken = new TcpListener(System.Net.IPAddress.Loopback, options.Port);
+        taken.Start();
+        var busyPort = Open(options);
+        messages = Ui.Answering(() =>
+        {
+            Ui.Click(busyPort, "Bắt đầu");
+            Ui.PumpUntil(() => Ui.Find<Button>(busyPort, "Bắt đầu").Enabled);
+        });
+        Assert.StartsWith("Không thể khởi động dịch vụ: ", Assert.Single(messages));
+
+        foreach (var form in new[] { noOrigin, noDriver, busyPort })
+        {
+            Assert.Equal("Dịch vụ: Chưa chạy", ServiceStatus(form));
+            Assert.True(form.Visible);
+        }
+    }
+}
