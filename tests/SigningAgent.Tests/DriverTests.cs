@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Win32;
+using SigningAgent.Config;
 using SigningAgent.Vendors;
 using SigningAgent.Windows;
 using Xunit;
@@ -75,14 +76,19 @@ public sealed class DriverTests : IDisposable
 
     private readonly string _folder = Directory.CreateTempSubdirectory("drivers-").FullName;
 
+    private readonly List<Form> _forms = [];
+
     public DriverTests()
     {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        SoftHsmToken.UseConf(SoftHsmToken.Shared.ConfPath);
         ClearRegistry();
         Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(_folder, "root"));
     }
 
     public void Dispose()
     {
+        _forms.ForEach(f => f.Dispose());
         ClearRegistry();
         Environment.SetEnvironmentVariable("SystemRoot", null);
     }
@@ -185,5 +191,74 @@ public sealed class DriverTests : IDisposable
         Assert.Null(DriverDescriber.FindCatalogVendor(SoftHsmToken.ModulePath));
         Assert.Equal("Viettel-CA", DriverDescriber.DescribeVendor(CatalogFile("viettel-ca_v6.dll")));
         Assert.Equal("libsofthsm2.so", DriverDescriber.DescribeVendor(SoftHsmToken.ModulePath));
+    }
+
+    private MainForm OpenWindow()
+    {
+        new AgentOptions { AllowedOrigins = ["https://einvoice.example"] }.Save();
+        var form = new MainForm(AgentOptions.Load(), false);
+        _forms.Add(form);
+        form.Show();
+        return form;
+    }
+
+    [Fact]
+    public void ChooseDriver_TakesACatalogVendorsFile_AndRefusesAFileThatIsNoPkcs11Pe()
+    {
+        var driver = PeImage.Pkcs11Driver(CatalogFile("vnptca_p11_v8.dll"));
+        var form = OpenWindow();
+
+        var messages = Ui.Answering(() => Ui.Click(form, "Chọn driver..."), picker =>
+        {
+            Ui.All(picker).OfType<ComboBox>().Single().SelectedItem = VendorCatalog.FindById("vnpt-ca");
+            Ui.Click(picker, "Dùng driver này");
+        }, expectMessages: 1);
+
+        Assert.StartsWith("Đã tìm thấy driver nhưng chưa phát hiện USB Token", Assert.Single(messages));
+        Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
+        Assert.Equal("vnpt-ca", AgentOptions.Load().SelectedVendorId);
+        Assert.Contains(Ui.All(form), c => c.Text == "VNPT-CA");
+
+        messages = Ui.Answering(() => Ui.Click(form, "Đổi driver..."), picker =>
+        {
+            Ui.All(picker).OfType<TextBox>().Single().Text = SoftHsmToken.ModulePath;
+            Ui.Click(picker, "Dùng file");
+        }, expectMessages: 1);
+
+        Assert.StartsWith("File này không phải driver PKCS#11 của USB Token", Assert.Single(messages));
+        Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
+    }
+
+    [Fact]
+    public void AutoDetect_ProbesEachCandidateThroughAWorkerAndListsTheResults()
+    {
+        PeImage.Pkcs11Driver(CatalogFile("fptca_v4.dll"));
+        var installFolder = Folder("VNPT-CA");
+        File.Copy(SoftHsmToken.ModulePath, Path.Combine(installFolder, "vnpt_pkcs11.dll"));
+        AddUninstallEntry("{VNPT}", "VNPT-CA Token", installFolder);
+        var form = OpenWindow();
+        var rows = new List<string>();
+
+        Ui.Answering(() =>
+        {
+            Ui.Click(form, "Chọn driver...");
+            Ui.PumpUntil(() => rows.Count > 0);
+        }, dialog =>
+        {
+            if (dialog is DriverPickerForm)
+            {
+                Ui.Click(dialog, "Tìm tự động");
+                return;
+            }
+
+            rows.AddRange(Ui.All(dialog).OfType<ListView>().Single().Items.Cast<ListViewItem>()
+                .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+            Ui.Click(dialog, "Đóng");
+        });
+
+        Assert.Equal(2, rows.Count);
+        Assert.StartsWith(@"✗ | FPT-CA (FPT.CA) | root\System32\fptca_v4.dll | Không load được driver", rows[0]);
+        Assert.Equal("✓ | vnpt_pkcs11.dll | vnpt_pkcs11.dll | Đọc được USB Token: 2 chứng thư số", rows[1]);
+        Assert.Equal([], AgentOptions.Load().ExtraModulePaths);
     }
 }

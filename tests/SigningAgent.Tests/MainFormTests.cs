@@ -187,4 +187,117 @@ public sealed class MainFormTests : IDisposable
             Assert.True(form.Visible);
         }
     }
+
+    [Fact]
+    public void OriginsDialog_AddsRefusesAndRemoves()
+    {
+        using var dialog = new AllowedOriginsForm([Origin]);
+        dialog.Show();
+        var list = Ui.All(dialog).OfType<ListBox>().Single();
+        List<string> Add(string text)
+        {
+            Ui.All(dialog).OfType<TextBox>().Single().Text = text;
+            return Ui.Answering(() => Ui.Click(dialog, "Thêm"));
+        }
+
+        Assert.Empty(Add("http://localhost:5173/"));
+        Assert.Empty(Add("HTTPS://EINVOICE.EXAMPLE"));
+        Assert.Empty(Add("  "));
+        Assert.StartsWith("Địa chỉ không hợp lệ", Assert.Single(Add("https://a.example/path")));
+        Assert.Single(Add("ftp://x"));
+        Assert.Equal([Origin, "http://localhost:5173"], dialog.Origins);
+
+        list.SelectedIndex = 0;
+        Ui.Click(dialog, "Xóa mục đã chọn");
+        Assert.Equal(["http://localhost:5173"], dialog.Origins);
+
+        list.SelectedIndex = 0;
+        Ui.Click(dialog, "Xóa mục đã chọn");
+        Assert.Equal(["Cần ít nhất một địa chỉ được phép."], Ui.Answering(() => Ui.Click(dialog, "Lưu")));
+        Assert.Equal(DialogResult.None, dialog.DialogResult);
+    }
+
+    [Fact]
+    public void EditOrigins_SavesToConfigJsonAndShowsTheList_OrChangesNothingOnCancel()
+    {
+        var form = Open(new AgentOptions { AllowedOrigins = [Origin] });
+        void Edit(string origin, string closeWith) => Ui.Answering(() => Ui.Click(form, "Sửa..."), dialog =>
+        {
+            Ui.All(dialog).OfType<TextBox>().Single().Text = origin;
+            Ui.Click(dialog, "Thêm");
+            Ui.Click(dialog, closeWith);
+        });
+
+        Edit("http://localhost:5173", "Lưu");
+        Edit("https://other.example", "Hủy");
+
+        Assert.Equal([Origin, "http://localhost:5173"], AgentOptions.Load().AllowedOrigins);
+        Assert.Contains(Ui.All(form), c => c.Text == Origin + "\nhttp://localhost:5173");
+    }
+
+    [Fact]
+    public void Recheck_ReportsTheTokenStatusInABoxAndInColour()
+    {
+        string Check(AgentOptions options)
+        {
+            var form = Open(options);
+            var message = Assert.Single(Ui.Answering(() => Ui.Click(form, "Kiểm tra lại"), expectMessages: 1));
+            var colour = Ui.All(form).OfType<Label>().Single(l => l.Text == message).ForeColor;
+            return $"{message} {colour.R},{colour.G},{colour.B}";
+        }
+
+        Assert.Equal("Đã kết nối USB Token — 2 chứng thư số sẵn sàng. 22,130,76", Check(Configured()));
+        Assert.StartsWith("Chưa cấu hình driver USB Token", Check(new AgentOptions()));
+        Assert.EndsWith(" 180,95,6", Check(new AgentOptions()));
+
+        SoftHsmToken.UseConf(SoftHsmToken.Shared.EmptyConfPath);
+        Assert.Equal("Đã tìm thấy driver nhưng chưa phát hiện USB Token nào cắm vào máy (hoặc token không có chứng thư số). 180,95,6", Check(Configured()));
+    }
+
+    [Fact]
+    public void ConfigFolderAndLogFile_GoToTheDesktopOpener()
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "bin")).FullName;
+        var opened = Path.Combine(TestEnvironment.Root, "opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        var logPath = Path.Combine(SigningAgent.Logging.AgentLog.LogDirectory, "agent.log");
+        File.Delete(logPath);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var form = Open(new AgentOptions());
+            Ui.Click(form, "Mở thư mục cấu hình");
+            Ui.Click(form, "Mở tệp nhật ký (log)");
+            Ui.PumpUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.Equal([TestEnvironment.ConfigFolder, logPath], File.ReadAllLines(opened));
+        Assert.True(File.Exists(logPath));
+    }
+
+    [Fact]
+    public void StartWithWindows_WritesTheRunValue_ReadsItBack_AndRemovesIt()
+    {
+        using var runKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        CheckBox Box() => Ui.Find<CheckBox>(Open(new AgentOptions()), "Khởi động cùng Windows");
+        void Toggle(CheckBox box) => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(box, [EventArgs.Empty]);
+
+        var box = Box();
+        Assert.False(box.Checked);
+        Toggle(box);
+        Assert.Equal($"\"{Environment.ProcessPath}\" --autostart", runKey.GetValue("SigningAgent"));
+
+        box = Box();
+        Assert.True(box.Checked);
+        Toggle(box);
+        Assert.Null(runKey.GetValue("SigningAgent"));
+        Assert.False(Box().Checked);
+    }
 }
