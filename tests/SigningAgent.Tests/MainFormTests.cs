@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -151,6 +152,24 @@ public sealed class MainFormTests : IDisposable
         TrayMenu(form, "Thoát");
         Ui.PumpUntil(() => form.IsDisposed);
         Assert.False(Listening(options.Port));
+    }
+
+    [Fact]
+    public void FatalStartUpError_IsLoggedAndTheAutostartedAgentEnds()
+    {
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SigningAgent"), "--autostart")
+        {
+            RedirectStandardOutput = true,
+        };
+        startInfo.Environment.Remove("DISPLAY");
+
+        using var process = Process.Start(startInfo)!;
+        process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.Equal(0, process.ExitCode);
+        var log = File.ReadAllText(Path.Combine(SigningAgent.Logging.AgentLog.LogDirectory, "agent.log"));
+        Assert.Contains("[ERROR] Fatal error during start-up", log);
     }
 
     [Fact]
