@@ -80,7 +80,6 @@ public sealed class DriverTests : IDisposable
 
     public DriverTests()
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         SoftHsmToken.UseConf(SoftHsmToken.Shared.ConfPath);
         ClearRegistry();
         Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(_folder, "root"));
@@ -88,7 +87,7 @@ public sealed class DriverTests : IDisposable
 
     public void Dispose()
     {
-        _forms.ForEach(f => f.Dispose());
+        Ui.Run(() => _forms.ForEach(f => f.Dispose()));
         ClearRegistry();
         Environment.SetEnvironmentVariable("SystemRoot", null);
     }
@@ -205,60 +204,64 @@ public sealed class DriverTests : IDisposable
     [Fact]
     public void ChooseDriver_TakesACatalogVendorsFile_AndRefusesAFileThatIsNoPkcs11Pe()
     {
-        var driver = PeImage.Pkcs11Driver(CatalogFile("vnptca_p11_v8.dll"));
-        var form = OpenWindow();
-
-        var messages = Ui.Answering(() => Ui.Click(form, "Chọn driver..."), picker =>
+        Ui.Run(() =>
         {
-            Ui.All(picker).OfType<ComboBox>().Single().SelectedItem = VendorCatalog.FindById("vnpt-ca");
-            Ui.Click(picker, "Dùng driver này");
-        }, expectMessages: 1);
+            var driver = PeImage.Pkcs11Driver(CatalogFile("vnptca_p11_v8.dll"));
+            var form = OpenWindow();
 
-        Assert.StartsWith("Đã tìm thấy driver nhưng chưa phát hiện USB Token", Assert.Single(messages));
-        Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
-        Assert.Equal("vnpt-ca", AgentOptions.Load().SelectedVendorId);
-        Assert.Contains(Ui.All(form), c => c.Text == "VNPT-CA");
+            var messages = Ui.Answering(() => Ui.Click(form, "Chọn driver..."), picker =>
+            {
+                Ui.All(picker).OfType<ComboBox>().Single().SelectedItem = VendorCatalog.FindById("vnpt-ca");
+                Ui.Click(picker, "Dùng driver này");
+            }, expectMessages: 1);
 
-        messages = Ui.Answering(() => Ui.Click(form, "Đổi driver..."), picker =>
-        {
-            Ui.All(picker).OfType<TextBox>().Single().Text = SoftHsmToken.ModulePath;
-            Ui.Click(picker, "Dùng file");
-        }, expectMessages: 1);
+            Assert.StartsWith("Đã tìm thấy driver nhưng chưa phát hiện USB Token", Assert.Single(messages));
+            Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
+            Assert.Equal("vnpt-ca", AgentOptions.Load().SelectedVendorId);
+            Assert.Contains(Ui.All(form), c => c.Text == "VNPT-CA");
 
-        Assert.StartsWith("File này không phải driver PKCS#11 của USB Token", Assert.Single(messages));
-        Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
+            messages = Ui.Answering(() => Ui.Click(form, "Đổi driver..."), picker =>
+            {
+                Ui.All(picker).OfType<TextBox>().Single().Text = SoftHsmToken.ModulePath;
+                Ui.Click(picker, "Dùng file");
+            }, expectMessages: 1);
+
+            Assert.StartsWith("File này không phải driver PKCS#11 của USB Token", Assert.Single(messages));
+            Assert.Equal([driver], AgentOptions.Load().ExtraModulePaths);
+        });
     }
 
     [Fact]
     public void AutoDetect_ProbesEachCandidateThroughAWorkerAndListsTheResults()
     {
-        PeImage.Pkcs11Driver(CatalogFile("fptca_v4.dll"));
-        var installFolder = Folder("VNPT-CA");
-        File.Copy(SoftHsmToken.ModulePath, Path.Combine(installFolder, "vnpt_pkcs11.dll"));
-        AddUninstallEntry("{VNPT}", "VNPT-CA Token", installFolder);
-        var form = OpenWindow();
-        var rows = new List<string>();
+        Ui.Run(() =>
+        {
+            PeImage.Pkcs11Driver(CatalogFile("fptca_v4.dll"));
+            var installFolder = Folder("VNPT-CA");
+            File.Copy(SoftHsmToken.ModulePath, Path.Combine(installFolder, "vnpt_pkcs11.dll"));
+            AddUninstallEntry("{VNPT}", "VNPT-CA Token", installFolder);
+            var form = OpenWindow();
+            var rows = new List<string>();
 
-        Ui.Answering(() =>
-        {
-            Ui.Click(form, "Chọn driver...");
-            Ui.PumpUntil(() => rows.Count > 0);
-        }, dialog =>
-        {
-            if (dialog is DriverPickerForm)
+            var messages = Ui.Answering(() => Ui.Click(form, "Chọn driver..."), dialog =>
             {
-                Ui.Click(dialog, "Tìm tự động");
-                return;
-            }
+                if (dialog is DriverPickerForm)
+                {
+                    Ui.Click(dialog, "Tìm tự động");
+                    return;
+                }
 
-            rows.AddRange(Ui.All(dialog).OfType<ListView>().Single().Items.Cast<ListViewItem>()
-                .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
-            Ui.Click(dialog, "Đóng");
+                rows.AddRange(Ui.All(dialog).OfType<ListView>().Single().Items.Cast<ListViewItem>()
+                    .Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+                Ui.Click(dialog, "Dùng driver này");
+            }, expectMessages: 1);
+
+            Assert.Equal(2, rows.Count);
+            Assert.StartsWith(@"✗ | FPT-CA (FPT.CA) | root\System32\fptca_v4.dll | Không load được driver", rows[0]);
+            Assert.Equal("✓ | vnpt_pkcs11.dll | vnpt_pkcs11.dll | Đọc được USB Token: 2 chứng thư số", rows[1]);
+            // The row with certificates comes preselected and goes on to the same check as a typed file,
+            // which takes Windows drivers only.
+            Assert.StartsWith("File này không phải driver PKCS#11 của USB Token:\n" + Path.Combine(installFolder, "vnpt_pkcs11.dll"), Assert.Single(messages));
         });
-
-        Assert.Equal(2, rows.Count);
-        Assert.StartsWith(@"✗ | FPT-CA (FPT.CA) | root\System32\fptca_v4.dll | Không load được driver", rows[0]);
-        Assert.Equal("✓ | vnpt_pkcs11.dll | vnpt_pkcs11.dll | Đọc được USB Token: 2 chứng thư số", rows[1]);
-        Assert.Equal([], AgentOptions.Load().ExtraModulePaths);
     }
 }

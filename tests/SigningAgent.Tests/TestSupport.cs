@@ -1,8 +1,10 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -121,6 +123,55 @@ internal sealed class SoftHsmToken
 /// <summary>Drives Mono's WinForms from a test: pumps messages and answers the modal windows.</summary>
 internal static class Ui
 {
+    private static readonly BlockingCollection<Action> Work = [];
+
+    /// <summary>
+    /// One thread for every window of the tests, as the agent has under Application.Run: Mono's
+    /// WindowsFormsSynchronizationContext posts to the thread that first made it.
+    /// </summary>
+    private static readonly Thread UiThread = StartUiThread();
+
+    private static Thread StartUiThread()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var action in Work.GetConsumingEnumerable())
+            {
+                action();
+            }
+        })
+        {
+            IsBackground = true,
+        };
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Runs a test's body on the UI thread.</summary>
+    public static void Run(Action body)
+    {
+        ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
+        {
+            try
+            {
+                body();
+            }
+            catch (Exception ex)
+            {
+                failure = ExceptionDispatchInfo.Capture(ex);
+            }
+            finally
+            {
+                done.Set();
+            }
+        });
+        done.Wait();
+        failure?.Throw();
+    }
+
     /// <summary>Pumps the UI thread's messages until the condition holds.</summary>
     public static void PumpUntil(Func<bool> condition, int seconds = 30)
     {
