@@ -4,6 +4,7 @@
 // HKEY_CURRENT_USER.json, HKEY_LOCAL_MACHINE.json (64-bit view, the default) and
 // HKEY_LOCAL_MACHINE-32.json (32-bit view). A file maps a key path to its string values, e.g.
 // { "SOFTWARE\\Vendor\\Key": { "Name": "value" } }, and can be written by hand.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace Microsoft.Win32;
@@ -131,7 +132,11 @@ public sealed class RegistryKey : IDisposable
             var keys = Load();
             change(keys);
             Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(keys, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(_filePath, JsonSerializer.Serialize(keys, new JsonSerializerOptions
+            {
+                WriteIndented = true,
+                Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            }));
         }
     }
 }
