@@ -95,7 +95,7 @@ public sealed class AgentServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Pin_IsKeptPerSlotAndAskedOnceMoreAfterARejection()
+    public async Task Pin_IsKeptPerSlotAndDriverAndAskedOnceMoreAfterARejection()
     {
         var id = IdOf(await ListAsync(), _token.Certificates[0]);
         _pins.Enqueue("0000");
@@ -106,6 +106,15 @@ public sealed class AgentServiceTests : IAsyncLifetime
         // Within PinCacheMinutes the next sign on the slot, with either key, asks nothing.
         Assert.Equal(HttpStatusCode.OK, (await SignAsync(IdOf(await ListAsync(), _token.Certificates[1]), Convert.ToBase64String(Data))).StatusCode);
         Assert.Equal(2, _prompts.Count);
+
+        // A second driver module reports the same slot id; its token's PIN is asked for on its own.
+        var copy = Path.Combine(TestEnvironment.Root, "libsofthsm2-copy.so");
+        File.Copy(SoftHsmToken.ModulePath, copy, overwrite: true);
+        var firstModuleIds = (await ListAsync()).Select(c => c!["id"]!.GetValue<string>()).ToList();
+        _options.ExtraModulePaths = [SoftHsmToken.ModulePath, copy];
+        var otherModuleId = (await ListAsync()).Select(c => c!["id"]!.GetValue<string>()).Except(firstModuleIds).First();
+        Assert.Equal(HttpStatusCode.OK, (await SignAsync(otherModuleId, Convert.ToBase64String(Data))).StatusCode);
+        Assert.Equal(3, _prompts.Count);
     }
 
     [Fact]

@@ -146,7 +146,7 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Autostart_RunsTheServiceInTheTray_WhoseMenuOpensHidesAndExits()
+    public void Autostart_RunsTheServiceInTheTray_WhoseMenuOpensHidesAndExits_AndLogoffIsNotHeldUp()
     {
         Ui.Run(() =>
         {
@@ -163,6 +163,11 @@ public sealed class MainFormTests : IDisposable
             form.Close();
             Assert.False(form.Visible);
             Assert.False(form.IsDisposed);
+
+            // A logoff or shutdown is not held up by the running service.
+            var logoff = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, [logoff]);
+            Assert.False(logoff.Cancel);
 
             TrayMenu(form, "Thoát");
             Ui.PumpUntil(() => form.IsDisposed);

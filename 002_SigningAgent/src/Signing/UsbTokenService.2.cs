@@ -33,9 +33,6 @@ public class UsbTokenService
     /// <summary>Enumerates certificates across every configured built-in driver (unreachable drivers skipped with a log line).</summary>
     public List<CertificateInfo> ListCertificates()
     {
-        // Opaque ids are rebuilt on every scan, so ids handed out by an earlier scan stop
-        // resolving and Sign() then throws TokenNotAvailableException.
-        _certificateRefsById.Clear();
         var result = new List<CertificateInfo>();
         var scanStopwatch = Stopwatch.StartNew();
 
@@ -79,9 +76,11 @@ public class UsbTokenService
             foreach (var node in certificates)
             {
                 if (node is null) continue;
-                // A fresh random id per certificate keeps module path, slot and CKA_ID on this
-                // side; callers only ever see the id.
-                var opaqueId = Guid.NewGuid().ToString("N");
+                // The id is derived from module path and certificate, so ids handed out by an
+                // earlier scan keep resolving; module path, slot and CKA_ID stay on this side.
+                var opaqueId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(
+                    located.ModulePath.ToLowerInvariant() + "|" + node["certificateBase64"]!.GetValue<string>())))[..32].ToLowerInvariant();
+                if (result.Any(c => c.Id == opaqueId)) continue;
                 // Some drivers return tokenLabel: null; treat it as an empty label.
                 _certificateRefsById[opaqueId] = new ResolvedCertificateRef(
                     located.ModulePath,
@@ -103,6 +102,10 @@ public class UsbTokenService
             }
         }
 
+        // Ids of certificates that this scan no longer found are dropped only now, so a sign
+        // running during the scan still resolves its id.
+        foreach (var staleId in _certificateRefsById.Keys.Except(result.Select(c => c.Id)).ToList())
+            _certificateRefsById.TryRemove(staleId, out _);
         return result;
     }
 
@@ -120,8 +123,8 @@ public class UsbTokenService
         List<CertificateInfo> certificates;
         try
         {
-            // This rescans and replaces every cached certificate id, so ids given out before a
-            // status check become invalid.
+            // This rescans the certificates; ids given out before a status check keep resolving
+            // while their token is still present.
             certificates = ListCertificates();
         }
         catch (Exception ex)
@@ -146,7 +149,7 @@ public class UsbTokenService
         // if the token rejects it.
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var pin = GetPinForSlot(certRef.SlotId, certRef.TokenLabel);
+            var pin = GetPinForSlot(certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel, certRef.TokenLabel);
 
             var request = new JsonObject
             {
@@ -182,7 +185,7 @@ public class UsbTokenService
             {
                 // Drop the cached (presumably now-stale) PIN and re-prompt via GetPinForSlot() on
                 // the next loop iteration.
-                _pinCacheBySlot.TryRemove(certRef.SlotId, out _);
+                _pinCacheBySlot.TryRemove(certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel, out _);
                 continue;
             }
 
@@ -199,8 +202,8 @@ public class UsbTokenService
 
     private string GetPinForSlot(string slotId, string tokenLabel)
     {
-        // A PIN is cached per slot id, not per token label; an expired entry is left in place and
-        // overwritten after the next prompt.
+        // A PIN is cached per module, slot id and token label, as slot ids repeat across drivers;
+        // an expired entry is left in place and overwritten after the next prompt.
         if (_pinCacheBySlot.TryGetValue(slotId, out var cached) && cached.ExpiresAtUtc > DateTime.UtcNow)
             return cached.Pin;
 

@@ -35,7 +35,8 @@ public sealed class UsbTokenService : IDisposable
     private record ResolvedCertificateRef(string ModulePath, string SlotId, string CkaIdBase64, string TokenLabel);
 
     /// <summary>
-    /// A PIN cached per slot id, with an absolute expiry stamped when the PIN was entered.
+    /// A PIN cached per module, slot id and token label, with an absolute expiry stamped when the
+    /// PIN was entered.
     /// </summary>
     private record CachedPin(string Pin, DateTime ExpiresAtUtc);
 
@@ -302,7 +303,7 @@ public sealed class UsbTokenService : IDisposable
         // first PIN.
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var pin = GetPinForSlot(certRef.SlotId, certRef.TokenLabel);
+            var pin = GetPinForSlot(PinCacheKey(certRef), certRef.TokenLabel);
             var request = new JsonObject
             {
                 ["operation"] = "sign",
@@ -336,7 +337,7 @@ public sealed class UsbTokenService : IDisposable
             {
                 // The rejected PIN is dropped so that GetPinForSlot prompts the user again instead
                 // of reusing it.
-                _pinCacheBySlot.TryRemove(certRef.SlotId, out _);
+                _pinCacheBySlot.TryRemove(PinCacheKey(certRef), out _);
                 continue;
             }
 
@@ -348,6 +349,10 @@ public sealed class UsbTokenService : IDisposable
 
         throw new SigningException("Sai mã PIN.");
     }
+
+    /// <summary>Slot ids repeat across driver modules and a swapped token can take the same slot.</summary>
+    private static string PinCacheKey(ResolvedCertificateRef certRef) =>
+        certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel;
 
     private string GetPinForSlot(string slotId, string tokenLabel)
     {

@@ -119,7 +119,8 @@ internal sealed class WorkerHost : IDisposable
             throw new WorkerExitedException("Tiến trình worker đã dừng." + StderrSuffix());
         }
 
-        if (!readTask.Wait(timeout))
+        // WaitAny does not throw for a faulted read, which is handled below like end of stream.
+        if (Task.WaitAny([readTask], timeout) < 0)
         {
             // The whole process tree is killed. The caller then discards this host.
             Kill();

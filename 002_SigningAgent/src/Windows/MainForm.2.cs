@@ -348,7 +348,8 @@ public class MainForm : Form
         {
             AgentLog.Error("Failed to start the service", ex);
             MessageBox.Show(this, $"Không thể khởi động dịch vụ: {ex.Message}", AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
-            // Cleared so IsRunning stays false after a failed Build or StartAsync.
+            // Disposed and cleared so IsRunning stays false after a failed Build or StartAsync.
+            if (_app is not null) await _app.DisposeAsync();
             _app = null;
             _startStopButton.Enabled = true;
             return;
@@ -371,15 +372,15 @@ public class MainForm : Form
 
     private async Task StopServiceAsync()
     {
-        // StopAsync and DisposeAsync errors are only logged; the state below is reset either way,
-        // so the UI always returns to "stopped".
+        // StopAsync and DisposeAsync errors are only logged; the host is disposed and the state
+        // below is reset either way, so the UI always returns to "stopped".
         _startStopButton.Enabled = false;
         if (_app is not null)
         {
             try
             {
-                await _app.StopAsync();
-                await _app.DisposeAsync();
+                try { await _app.StopAsync(); }
+                finally { await _app.DisposeAsync(); }
             }
             catch (Exception ex)
             {
@@ -436,6 +437,7 @@ public class MainForm : Form
     {
         if (_trayIcon is null) return;
         _trayIcon.Visible = false;
+        _trayIcon.ContextMenuStrip?.Dispose();
         _trayIcon.Dispose();
         _trayIcon = null;
     }
@@ -453,6 +455,7 @@ public class MainForm : Form
     {
         if (_reallyClosing) return; // e.g. Exit from the tray menu already stopped the service
         if (!IsRunning) return;     // nothing is running — just let the application close normally
+        if (e.CloseReason != CloseReason.UserClosing) return; // logoff or shutdown must not be blocked
 
         // Closing the window should not silently kill a running signing agent; hide it instead.
         e.Cancel = true;

@@ -324,7 +324,7 @@ public class MainForm : Form
         }
 
         // Disabled while starting so a second click cannot build a second host. On failure _app is
-        // cleared so IsRunning reports stopped again.
+        // disposed and cleared so IsRunning reports stopped again.
         _startStopButton.Enabled = false;
         try
         {
@@ -335,6 +335,11 @@ public class MainForm : Form
         {
             AgentLog.Error("Failed to start the service", ex);
             MessageBox.Show(this, "Không thể khởi động dịch vụ: " + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (_app is not null)
+            {
+                await _app.DisposeAsync();
+            }
+
             _app = null;
             _startStopButton.Enabled = true;
             return;
@@ -362,14 +367,21 @@ public class MainForm : Form
         {
             try
             {
-                await _app.StopAsync();
-                await _app.DisposeAsync();
+                try
+                {
+                    await _app.StopAsync();
+                }
+                finally
+                {
+                    await _app.DisposeAsync();
+                }
             }
             catch (Exception ex)
             {
                 AgentLog.Error("Error while stopping the service", ex);
             }
-            // Cleared even when stopping throws, so the UI always returns to the stopped state.
+            // Disposed and cleared even when stopping throws, so the UI always returns to the
+            // stopped state.
             _app = null;
         }
 
@@ -436,6 +448,7 @@ public class MainForm : Form
         // The icon is hidden before disposal so it is removed from the notification area straight
         // away. The field is cleared so Dispose and later calls skip it.
         _trayIcon.Visible = false;
+        _trayIcon.ContextMenuStrip?.Dispose();
         _trayIcon.Dispose();
         _trayIcon = null;
     }
@@ -462,8 +475,9 @@ public class MainForm : Form
             return;
         }
 
-        // When the service is stopped, the X button closes the form normally.
-        if (IsRunning)
+        // When the service is stopped, the X button closes the form normally, and a logoff or
+        // shutdown always closes it.
+        if (IsRunning && e.CloseReason == CloseReason.UserClosing)
         {
             // The X button hides to the tray rather than exiting, to keep the
             // service running.
