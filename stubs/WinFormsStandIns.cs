@@ -8,11 +8,7 @@ namespace System.Windows.Forms;
 
 public enum HighDpiMode
 {
-    DpiUnaware,
     SystemAware,
-    PerMonitor,
-    PerMonitorV2,
-    DpiUnawareGdiScaled,
 }
 
 public static class WinFormsStandIns
