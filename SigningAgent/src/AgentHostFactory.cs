@@ -59,11 +59,11 @@ public static class AgentHostFactory
         app.MapGet("/health", () => Results.Ok(new HealthResponseDto()));
 
         // Failures are logged and returned as 500 with the exception text appended to the message.
-        app.MapGet("/certificates", (UsbTokenService f) =>
+        app.MapGet("/certificates", (UsbTokenService tokenService) =>
         {
             try
             {
-                var certs = f.ListCertificates();
+                var certs = tokenService.ListCertificates();
                 return Results.Ok(new { certificates = certs });
             }
             catch (Exception ex)
@@ -73,14 +73,14 @@ public static class AgentHostFactory
             }
         });
 
-        app.MapPost("/sign", (SignRequestDto request, UsbTokenService t) =>
+        app.MapPost("/sign", (SignRequestDto request, UsbTokenService tokenService) =>
         {
             try
             {
                 // Invalid Base64 throws FormatException, which ends in the generic 500 branch
                 // rather than 400.
                 var data = Convert.FromBase64String(request.DataToSignBase64);
-                var signature = t.Sign(request.CertificateId, data, request.DigestAlgorithm);
+                var signature = tokenService.Sign(request.CertificateId, data, request.DigestAlgorithm);
                 return Results.Ok(new SignResponseDto { SignatureValueBase64 = Convert.ToBase64String(signature) });
             }
             catch (TokenNotAvailableException ex)

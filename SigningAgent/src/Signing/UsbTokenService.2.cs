@@ -200,11 +200,11 @@ public class UsbTokenService
         throw new SigningException("Sai mã PIN.");
     }
 
-    private string GetPinForSlot(string slotId, string tokenLabel)
+    private string GetPinForSlot(string cacheKey, string tokenLabel)
     {
         // A PIN is cached per module, slot id and token label, as slot ids repeat across drivers;
         // an expired entry is left in place and overwritten after the next prompt.
-        if (_pinCacheBySlot.TryGetValue(slotId, out var cached) && cached.ExpiresAtUtc > DateTime.UtcNow)
+        if (_pinCacheBySlot.TryGetValue(cacheKey, out var cached) && cached.ExpiresAtUtc > DateTime.UtcNow)
             return cached.Pin;
 
         // A null from the prompt means the user cancelled; the label is trimmed because token
@@ -212,7 +212,7 @@ public class UsbTokenService
         var pin = _pinPrompt(tokenLabel.TrimEnd()) ?? throw new SigningException("Đã hủy nhập mã PIN.");
         // With the default PinCacheMinutes of 15, a PIN entered at 10:00 UTC is reused until 10:15
         // UTC.
-        _pinCacheBySlot[slotId] = new CachedPin(pin, DateTime.UtcNow.AddMinutes(_options.PinCacheMinutes));
+        _pinCacheBySlot[cacheKey] = new CachedPin(pin, DateTime.UtcNow.AddMinutes(_options.PinCacheMinutes));
         return pin;
     }
 

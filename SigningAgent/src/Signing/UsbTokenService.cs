@@ -28,7 +28,7 @@ public enum AgentStatusKind
 public sealed class UsbTokenService : IDisposable
 {
     /// <summary>
-    /// Maps a certificate GUID back to the module/slot/CKA id it was derived from at listing
+    /// Maps a certificate id back to the module/slot/CKA id it was derived from at listing
     /// time, because internal signing endpoints never receive the full module path. Replaced
     /// wholesale on every listing call.
     /// </summary>
@@ -151,15 +151,15 @@ public sealed class UsbTokenService : IDisposable
                 var certificateBase64 = certNode["certificateBase64"]!.GetValue<string>();
                 // The id depends only on module path and certificate bytes. The same token stays
                 // at the same id across listings and worker restarts.
-                var guid = StableCertificateId(located.ModulePath, certificateBase64);
+                var certificateId = StableCertificateId(located.ModulePath, certificateBase64);
                 // If a module reports the same certificate twice (for example from two slots), the
                 // first slot wins.
-                if (refs.ContainsKey(guid))
+                if (refs.ContainsKey(certificateId))
                 {
                     continue;
                 }
 
-                refs[guid] = new ResolvedCertificateRef(
+                refs[certificateId] = new ResolvedCertificateRef(
                     located.ModulePath,
                     certNode["slotId"]!.GetValue<string>(),
                     certNode["ckaId"]!.GetValue<string>(),
@@ -167,7 +167,7 @@ public sealed class UsbTokenService : IDisposable
 
                 certificates.Add(new CertificateInfo
                 {
-                    Id = guid,
+                    Id = certificateId,
                     Label = certNode["label"]!.GetValue<string>() + " (" + located.VendorDisplayName + ")",
                     CertificateBase64 = certificateBase64,
                     SubjectDn = certNode["subjectDn"]!.GetValue<string>(),
@@ -265,7 +265,7 @@ public sealed class UsbTokenService : IDisposable
         }
         catch (TokenNotAvailableException)
         {
-            // Certificate cache (this GUID's resolved module/slot/CKA) may be stale because the
+            // Certificate cache (this id's resolved module/slot/CKA) may be stale because the
             // user swapped tokens after the last list. Refresh and retry once with the new ref.
             var refreshed = ResolveCertificate(certificateId, forceRelist: true);
             // Records compare by value. If relisting resolves to the same module, slot, CKA id and
@@ -341,10 +341,9 @@ public sealed class UsbTokenService : IDisposable
                 continue;
             }
 
-            Exception to = errorType == "TokenNotAvailable"
+            throw errorType == "TokenNotAvailable"
                 ? new TokenNotAvailableException(error)
                 : new SigningException(error);
-            throw to;
         }
 
         throw new SigningException("Sai mã PIN.");
@@ -354,10 +353,10 @@ public sealed class UsbTokenService : IDisposable
     private static string PinCacheKey(ResolvedCertificateRef certRef) =>
         certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel;
 
-    private string GetPinForSlot(string slotId, string tokenLabel)
+    private string GetPinForSlot(string cacheKey, string tokenLabel)
     {
         // Expired entries are never removed here. They are only overwritten by the next prompt.
-        if (_pinCacheBySlot.TryGetValue(slotId, out var cached) && cached.ExpiresAtUtc > DateTime.UtcNow)
+        if (_pinCacheBySlot.TryGetValue(cacheKey, out var cached) && cached.ExpiresAtUtc > DateTime.UtcNow)
         {
             return cached.Pin;
         }
@@ -369,7 +368,7 @@ public sealed class UsbTokenService : IDisposable
 
         // The expiry is not extended on use. A PinCacheMinutes of 0 or less means a prompt on
         // every sign.
-        _pinCacheBySlot[slotId] = new CachedPin(pin, DateTime.UtcNow.AddMinutes(_options.PinCacheMinutes));
+        _pinCacheBySlot[cacheKey] = new CachedPin(pin, DateTime.UtcNow.AddMinutes(_options.PinCacheMinutes));
         return pin;
     }
 

@@ -143,8 +143,7 @@ public static class PeBitnessReader
                 return null;
             }
 
-            var exportTableOffset = ToOffset(exportTableRva);
-            if (exportTableOffset is not { } directoryOffset)
+            if (ToOffset(exportTableRva) is not { } directoryOffset)
             {
                 return false;
             }

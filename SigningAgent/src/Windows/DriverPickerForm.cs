@@ -85,7 +85,7 @@ public class DriverPickerForm : Form
         };
         // The items are VendorProfile objects shown through DisplayName, so SelectedItem casts
         // back to VendorProfile.
-        _vendorComboBox.Items.AddRange(VendorCatalog.Vendors.ToArray());
+        _vendorComboBox.Items.AddRange(VendorCatalog.Vendors);
 
         _downloadLink = new LinkLabel
         {

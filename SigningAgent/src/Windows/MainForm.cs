@@ -69,7 +69,7 @@ public class MainForm : Form
     public MainForm(AgentOptions options, bool startImmediatelyAndMinimize)
     {
         _options = options;
-        _tokenService = new UsbTokenService(options, new PinPrompt(PromptPin));
+        _tokenService = new UsbTokenService(options, PromptPin);
 
         SuspendLayout();
         AutoScaleDimensions = new SizeF(96F, 96F);
