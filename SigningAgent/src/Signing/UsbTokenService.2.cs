@@ -149,7 +149,7 @@ public class UsbTokenService
         // if the token rejects it.
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var pin = GetPinForSlot(certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel, certRef.TokenLabel);
+            var pin = GetPinForSlot(PinCacheKey(certRef), certRef.TokenLabel);
 
             var request = new JsonObject
             {
@@ -185,7 +185,7 @@ public class UsbTokenService
             {
                 // Drop the cached (presumably now-stale) PIN and re-prompt via GetPinForSlot() on
                 // the next loop iteration.
-                _pinCacheBySlot.TryRemove(certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel, out _);
+                _pinCacheBySlot.TryRemove(PinCacheKey(certRef), out _);
                 continue;
             }
 
@@ -199,6 +199,9 @@ public class UsbTokenService
         // Only reached if the retry after a rejected PIN was rejected as well.
         throw new SigningException("Sai mã PIN.");
     }
+
+    private static string PinCacheKey(ResolvedCertificateRef certRef) =>
+        certRef.ModulePath.ToLowerInvariant() + "|" + certRef.SlotId + "|" + certRef.TokenLabel;
 
     private string GetPinForSlot(string cacheKey, string tokenLabel)
     {
